@@ -2212,7 +2212,7 @@ private void BuildDashItems()
             byte enabled = vm.Enabled ? (byte)1 : (byte)0;
             byte mode = vm.Mode;
             byte rot = vm.RotaryIndexOrNone;
-            byte slots = (byte)vm.LayerCount;
+            byte slots = vm.EffectiveLayerCount;
             byte inputCount = vm.EffectiveInputCount;
             byte[] inputs = vm.InputIndices();
             byte lcw = vm.LayerCw.Index;
