@@ -69,12 +69,10 @@ namespace FenviFen
             return JsonConvert.DeserializeObject<FlatRelease>(json);
         }
 
-        /// <summary>A relative bin is resolved against the manifest's address; null when empty.</summary>
+        /// <summary>A relative bin is resolved against the manifest's address, an absolute one kept; null when empty.</summary>
         public static Uri ResolveBinUrl(string manifestUrl, string bin)
         {
             if (string.IsNullOrWhiteSpace(bin)) return null;
-            Uri absolute;
-            if (Uri.TryCreate(bin, UriKind.Absolute, out absolute)) return absolute;
             return new Uri(new Uri(manifestUrl), bin);
         }
 

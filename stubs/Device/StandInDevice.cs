@@ -108,6 +108,8 @@ namespace DeviceStandIn
             {
                 if (pressed[bit] == down) return;
                 pressed[bit] = down;
+                // While assigning, a press is only captured: no feature acts on it.
+                if (assignMode) return;
                 if (down) OnPress(bit);
                 else if (bit == live.LaunchButton && launchState == 1)
                 {
