@@ -85,39 +85,35 @@ namespace FenviFen
         /// <summary>Runs dfu-util, passing each output line on; its exit code, or null when it can't run.</summary>
         private static Task<int?> RunDfuUtilAsync(string arguments, Action<string> onLine)
         {
-            var done = new TaskCompletionSource<int?>();
-            var process = new Process
+            return Task.Run(() =>
             {
-                StartInfo = new ProcessStartInfo("dfu-util", arguments)
+                var startInfo = new ProcessStartInfo("dfu-util", arguments)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     CreateNoWindow = true
-                },
-                EnableRaisingEvents = true
-            };
-            DataReceivedEventHandler forward = (s, e) => { if (!string.IsNullOrEmpty(e.Data)) lock (process) onLine(e.Data); };
-            process.OutputDataReceived += forward;
-            process.ErrorDataReceived += forward;
-            process.Exited += (s, e) =>
-            {
-                process.WaitForExit();
-                done.TrySetResult(process.ExitCode);
-                process.Dispose();
-            };
-            try
-            {
-                process.Start();
-            }
-            catch (Exception)
-            {
-                process.Dispose();
-                return Task.FromResult<int?>(null);
-            }
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return done.Task;
+                };
+                using (var process = new Process { StartInfo = startInfo })
+                {
+                    var sync = new object();
+                    DataReceivedEventHandler forward = (s, e) => { if (!string.IsNullOrEmpty(e.Data)) lock (sync) onLine(e.Data); };
+                    process.OutputDataReceived += forward;
+                    process.ErrorDataReceived += forward;
+                    try
+                    {
+                        process.Start();
+                    }
+                    catch (Exception)
+                    {
+                        return (int?)null;
+                    }
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
+            });
         }
     }
 }
