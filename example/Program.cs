@@ -30,49 +30,50 @@ namespace Example
             {
                 DeviceDescriptor = new DeviceDescriptor { DeviceTypeID = "166c2ed0-1eef-4da9-bcdb-8dbe43c5ced8", Brand = "Fennovik", Name = "TGRH Explorer" }
             };
-            Type type = new FenviFenFilter().GetExtensionsTypes(device).First();
-            var extension = (DeviceExtension)Activator.CreateInstance(type);
-            extension.LinkedDevice = device;
-
+            var extensions = new FenviFenFilter().GetExtensionsTypes(device)
+                .Select(type => (DeviceExtension)Activator.CreateInstance(type)).ToList();
             string settingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IxveZa.settings.json");
-            if (File.Exists(settingsPath))
-                extension.SetSettings(JToken.Parse(File.ReadAllText(settingsPath)), false);
-            else
-                extension.LoadDefaultSettings();
-
             var app = new Application();
             var pluginManager = new PluginManager();
             pluginManager.AttachDelegate("DataCorePlugin.CurrentGame", typeof(Program), () => "AssettoCorsaCompetizione");
             pluginManager.AttachDelegate("DataCorePlugin.GameData.BrakeBias", typeof(Program), () => 54.5);
             pluginManager.AttachDelegate("DataCorePlugin.GameData.ERSPercent", typeof(Program), () => 80.0);
-            extension.Init(pluginManager);
-
-            var window = new Window
-            {
-                Title = extension.ExtentionTabTitle,
-                Width = 900,
-                Height = 800,
-                Content = new ScrollViewer { Content = extension.CreateSettingControl() }
-            };
-            window.KeyDown += (s, e) =>
-            {
-                if (e.Key != Key.F5) return;
-                foreach (DynamicButtonAction action in extension.GetDynamicButtonActions())
-                    action.Start(pluginManager, "Keyboard_F5");
-            };
-
             var data = new GameData { GameRunning = true, NewData = new StatusData { SpeedKmh = 60 } };
-            var frames = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
-            frames.Tick += (s, e) => extension.DataUpdate(pluginManager, ref data);
-            frames.Start();
 
-            window.Closed += (s, e) =>
+            foreach (DeviceExtension extension in extensions)
             {
-                frames.Stop();
-                extension.End(pluginManager);
-                File.WriteAllText(settingsPath, extension.GetSettings().ToString());
-            };
-            app.Run(window);
+                extension.LinkedDevice = device;
+                if (File.Exists(settingsPath))
+                    extension.SetSettings(JToken.Parse(File.ReadAllText(settingsPath)), false);
+                else
+                    extension.LoadDefaultSettings();
+                extension.Init(pluginManager);
+
+                var window = new Window
+                {
+                    Title = extension.ExtentionTabTitle,
+                    Width = 900,
+                    Height = 800,
+                    Content = new ScrollViewer { Content = extension.CreateSettingControl() }
+                };
+                window.KeyDown += (s, e) =>
+                {
+                    if (e.Key != Key.F5) return;
+                    foreach (DynamicButtonAction action in extension.GetDynamicButtonActions())
+                        action.Start(pluginManager, "Keyboard_F5");
+                };
+                var frames = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+                frames.Tick += (s, e) => extension.DataUpdate(pluginManager, ref data);
+                frames.Start();
+                window.Closed += (s, e) =>
+                {
+                    frames.Stop();
+                    extension.End(pluginManager);
+                    File.WriteAllText(settingsPath, extension.GetSettings().ToString());
+                };
+                window.Show();
+            }
+            app.Run();
         }
     }
 }
