@@ -94,7 +94,7 @@ namespace FenviFen
         {
             if (!LooksLikeCrcImage(image)) return false;
             int n = image.Length - 8;
-            uint stored = BitConverter.ToUInt32(new[] { image[n + 4], image[n + 5], image[n + 6], image[n + 7] }, 0);
+            uint stored = (uint)(image[n + 4] | image[n + 5] << 8 | image[n + 6] << 16 | image[n + 7] << 24);
             return Crc32(image, n) == stored;
         }
 
