@@ -47,7 +47,6 @@ namespace Example
                     extension.SetSettings(JToken.Parse(File.ReadAllText(settingsPath)), false);
                 else
                     extension.LoadDefaultSettings();
-                extension.Init(pluginManager);
 
                 var window = new Window
                 {
@@ -73,6 +72,8 @@ namespace Example
                 };
                 window.Show();
             }
+            foreach (DeviceExtension extension in extensions)
+                extension.Init(pluginManager);
             app.Run();
         }
     }

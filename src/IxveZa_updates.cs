@@ -84,7 +84,8 @@ namespace FenviFen
                     var cur = settings;
                     int bp = cur != null ? cur.BitePoint : lastSentBitePoint;
                     string error;
-                    hid.TrySetBitePoint(bp, out error);
+                    if (analogModeType == 2) hid.TrySetAnalogActivation(bp, out error);
+                    else hid.TrySetBitePoint(bp, out error);
                     lastSentBitePoint = bp;
                     bitePoint = bp;
                     if (hid.TrySaveSettings(out error))
