@@ -53,10 +53,7 @@ namespace FenviFen
             try
             {
                 string error;
-                bool ok = analogModeType == 2
-                    ? hid.TrySetAnalogActivation(bp, out error)
-                    : hid.TrySetBitePoint(bp, out error);
-                if (ok)
+                if (TrySendBitePoint(bp, out error))
                 {
                     lastSentBitePoint = bp;
                     bitePoint = bp;
@@ -67,6 +64,14 @@ namespace FenviFen
             {
                 Interlocked.Exchange(ref refreshing, 0);
             }
+        }
+
+        // In button mode (analog mode 2) the bite-point slider holds the activation point.
+        private bool TrySendBitePoint(int bp, out string error)
+        {
+            return analogModeType == 2
+                ? hid.TrySetAnalogActivation(bp, out error)
+                : hid.TrySetBitePoint(bp, out error);
         }
 
         private void SaveSettings()
@@ -84,8 +89,7 @@ namespace FenviFen
                     var cur = settings;
                     int bp = cur != null ? cur.BitePoint : lastSentBitePoint;
                     string error;
-                    if (analogModeType == 2) hid.TrySetAnalogActivation(bp, out error);
-                    else hid.TrySetBitePoint(bp, out error);
+                    TrySendBitePoint(bp, out error);
                     lastSentBitePoint = bp;
                     bitePoint = bp;
                     if (hid.TrySaveSettings(out error))
