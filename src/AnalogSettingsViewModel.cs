@@ -181,8 +181,8 @@ namespace FenviFen
                     vm.Name = (presetNames != null && p < presetNames.Length) ? presetNames[p] : ("CAR " + (p + 1));
                     vm.SelectRequested = OnPresetClick;
                     // A name assigned during construction fires before this delegate is attached,
-                    // so the initial names are not reported as edits.
-                    vm.NameChanged = delegate() { if (PresetNameEdited != null) PresetNameEdited(idx, vm.Name); };
+                    // and names loaded later run suppressed, so only user edits are reported.
+                    vm.NameChanged = delegate() { if (!_suppress && PresetNameEdited != null) PresetNameEdited(idx, vm.Name); };
                     Presets.Add(vm);
                 }
             }

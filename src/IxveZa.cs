@@ -355,6 +355,7 @@ namespace FenviFen
             ReleaseClaim();
             if (presenceTimer != null) { presenceTimer.Dispose(); presenceTimer = null; }
             if (biteSendTimer != null) { biteSendTimer.Dispose(); biteSendTimer = null; }
+            if (launchTimer != null) { launchTimer.Dispose(); launchTimer = null; }
             foreach (string name in registeredPropNames)
                 pluginManager.DetachDelegate(name, GetType());
             lock (dashFeedLock)

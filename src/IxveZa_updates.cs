@@ -89,7 +89,11 @@ namespace FenviFen
                     var cur = settings;
                     int bp = cur != null ? cur.BitePoint : lastSentBitePoint;
                     string error;
-                    TrySendBitePoint(bp, out error);
+                    if (!TrySendBitePoint(bp, out error))
+                    {
+                        UpdateUi(s => s.BitePointStatus = "Save failed: " + error);
+                        return;
+                    }
                     lastSentBitePoint = bp;
                     bitePoint = bp;
                     if (hid.TrySaveSettings(out error))
@@ -516,7 +520,9 @@ namespace FenviFen
                 {
                     foreach (ZipArchiveEntry entry in zip.Entries)
                     {
-                        string target = Path.Combine(temp, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
+                        string target = Path.GetFullPath(Path.Combine(temp, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                        // Entries that would land outside the temporary folder are skipped.
+                        if (!target.StartsWith(Path.GetFullPath(temp) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                         if (string.IsNullOrEmpty(entry.Name))
                         {
                             Directory.CreateDirectory(target);
@@ -745,9 +751,14 @@ namespace FenviFen
                     BeginConfigLoad();
                     ApplyPresetToDevice(preset);
                     string error;
-                    hid.TrySaveSettings(out error);
+                    bool saved = hid.TrySaveSettings(out error);
                     RefreshAnalog();
                     RefreshRotaries();
+                    if (!saved)
+                    {
+                        NotifyUser("Import failed:\n\n" + error, false);
+                        return;
+                    }
                     SimHub.Logging.Current.Info("[FenviFen Plugin] Preset imported from " + path);
                     NotifyUser("Preset imported and saved to the device.", true);
                 }

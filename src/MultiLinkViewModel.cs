@@ -179,8 +179,17 @@ namespace FenviFen
         {
             get { return _hasAbsolute; }
             // The option list is rebuilt on next read because Absolute is only listed when an
-            // absolute rotary exists; the mode is then coerced to one still listed.
-            set { if (_hasAbsolute != value) { _hasAbsolute = value; _modeOptions = null; CoerceMode(); OnChanged(nameof(ModeOptions)); OnChanged(nameof(SelectedMode)); } }
+            // absolute rotary exists; the mode is then coerced to one still listed, and a coerced
+            // mode refreshes what depends on it (like a device load, without a device write).
+            set
+            {
+                if (_hasAbsolute != value)
+                {
+                    byte old = _mode;
+                    _hasAbsolute = value; _modeOptions = null; CoerceMode(); OnChanged(nameof(ModeOptions)); OnChanged(nameof(SelectedMode));
+                    if (_mode != old) { UpdateVisibility(); RaiseModeDeps(); }
+                }
+            }
         }
 
         public List<CombiModeOption> ModeOptions
@@ -253,8 +262,9 @@ namespace FenviFen
                 OnChanged(nameof(SelectedRotary));
                     OnChanged(nameof(RotaryDisplay));
                     UpdateInputVisibility();
-                    OnChanged(nameof(BudgetText));
+                    OnChanged(nameof(BudgetText)); OnChanged(nameof(InputCount));
                     OnChanged(nameof(MaxInputCount)); OnChanged(nameof(InputLimitText));
+                    OnChanged(nameof(MaxLayerCount)); OnChanged(nameof(LayerLimitText));
                     OnChanged(nameof(SlotCountText));
                     OnChanged(nameof(CanAddInput)); OnChanged(nameof(CanAddLayer));
                     Raise();

@@ -234,9 +234,11 @@ namespace FenviFen
         {
             var c = new MultiLinkConnector(canvas);
             c._timer.Start();
-            // Stopping on Unloaded ends the ticks for a removed row; nothing restarts the timer if
-            // the row is loaded again.
-            canvas.Unloaded += (s, e) => c._timer.Stop();
+            // Stopping on Unloaded ends the ticks for a removed row, and the handler removes
+            // itself; a row loaded again gets a new connector from its Loaded handler.
+            RoutedEventHandler onUnloaded = null;
+            onUnloaded = (s, e) => { c._timer.Stop(); canvas.Unloaded -= onUnloaded; };
+            canvas.Unloaded += onUnloaded;
         }
 
         private void Redraw(object sender, EventArgs e)

@@ -41,6 +41,9 @@ namespace FenviFen.Tests
             Assert.False(vm.SetRotaryByIndex(7));
             Assert.Equal(new[] { 12, 4, 1 }, new int[] { vm.EffectiveLayerCount, vm.EffectiveInputCount, vm.RotaryIndexOrNone });
             Assert.Equal(12, vm.Positions.Count);
+
+            vm.HasAbsoluteRotary = false;      // Absolute is no longer offered: Dual, with its layer buttons and rows
+            Assert.Equal(new object[] { (byte)1, true, 6 }, new object[] { vm.Mode, vm.LayerCw.Visible, vm.Positions.Count });
         }
 
         [Fact]
