@@ -518,11 +518,12 @@ namespace FenviFen
                 using (var ms = new MemoryStream(zipBytes))
                 using (var zip = new ZipArchive(ms, ZipArchiveMode.Read))
                 {
+                    // Entries that would land outside the temporary folder are skipped.
+                    string inside = Path.GetFullPath(temp) + Path.DirectorySeparatorChar;
                     foreach (ZipArchiveEntry entry in zip.Entries)
                     {
                         string target = Path.GetFullPath(Path.Combine(temp, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
-                        // Entries that would land outside the temporary folder are skipped.
-                        if (!target.StartsWith(Path.GetFullPath(temp) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (!target.StartsWith(inside, StringComparison.OrdinalIgnoreCase)) continue;
                         if (string.IsNullOrEmpty(entry.Name))
                         {
                             Directory.CreateDirectory(target);
