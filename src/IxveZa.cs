@@ -285,7 +285,7 @@ namespace FenviFen
             settings.AnalogSettings.PresetNameEdited = OnPresetNameEdited;
             settings.AnalogSettings.Linearize.StartToggleRequested = OnCalibStartToggle;
             settings.AnalogSettings.Linearize.ResetRequested = OnLinearizeReset;
-           settings.LaunchControl.AssignRequested = StartAssign;
+            settings.LaunchControl.AssignRequested = StartAssign;
             settings.LaunchControl.ConfigChanged = OnLaunchConfigChanged;
             settings.BrakeMagic.AssignRequested = StartAssign;
             settings.BrakeMagic.ConfigChanged = OnBrakeConfigChanged;
@@ -340,14 +340,14 @@ namespace FenviFen
             presenceTimer = new System.Threading.Timer(_ => { PollPresence(); PollDashHeartbeat(); CheckForDashUpdate(false); CheckForPluginUpdate(false); }, null,
                                                        1000, 1000);
             biteSendTimer = new System.Threading.Timer(_ => SendBitePointLive(), null, 200, 75);
-         launchTimer = new System.Threading.Timer(_ => { SendLaunchConfigLive(); RefreshLaunchLive(); SendBrakeConfigLive(); SendMouseConfigLive(); SendBrakeHoldConfigLive(); SendAutoButtonConfigLive(); }, null, 250, 200);
+            launchTimer = new System.Threading.Timer(_ => { SendLaunchConfigLive(); RefreshLaunchLive(); SendBrakeConfigLive(); SendMouseConfigLive(); SendBrakeHoldConfigLive(); SendAutoButtonConfigLive(); }, null, 250, 200);
 
             ResolveTarget();
             statusReaderRun = true;
             statusReaderThread = new Thread(() => hid.RunStatusReader(() => statusReaderRun, OnStatusReport))
             { IsBackground = true, Name = "IxveZaStatusReader" };
             statusReaderThread.Start();
-    }
+        }
 
         public override void End(PluginManager pluginManager)
         {

@@ -38,12 +38,12 @@ namespace FenviFen
             UpdateUi(s => s.LaunchControl.LoadSilently(cfg.Enabled, cfg.ButtonIndex, cfg.BitePoint, cfg.ReleaseMs,
                                                       cfg.AdjustEnabled, cfg.AdjustInputs));
         }
-void OnLaunchConfigChanged()
+        void OnLaunchConfigChanged()
         {
             launchPending = true;
             MarkDirty();
         }
-void SendLaunchConfigLive()
+        void SendLaunchConfigLive()
         {
             if (!launchPending || updateRunning != 0) return;
             launchPending = false;
@@ -57,7 +57,7 @@ void SendLaunchConfigLive()
             if (!hid.TrySetLaunchConfig(ls.Enabled, ls.Button.Index, ls.BitePoint, ls.ReleaseMs, ls.AdjustEnabled, ls.AdjustInputIndices(), out error))
                 SimHub.Logging.Current.Info("[FenviFen Plugin] Set launch config failed: " + error);
         }
-void RefreshLaunchLive()
+        void RefreshLaunchLive()
         {
             var s = settings;
             if (s == null || hid == null) return;
@@ -88,13 +88,13 @@ void RefreshLaunchLive()
             UpdateUi(s => s.BrakeMagic.LoadSilently(cfg.Enabled, cfg.ButtonIndex, cfg.Level, cfg.AdjustEnabled,
                                                     cfg.IncIndex, cfg.DecIndex));
         }
-void OnBrakeConfigChanged()
+        void OnBrakeConfigChanged()
         {
             brakePending = true;
             lastBrakeSendMs = Environment.TickCount;
             MarkDirty();
         }
-void SendBrakeConfigLive()
+        void SendBrakeConfigLive()
         {
             if (!brakePending || updateRunning != 0) return;
             brakePending = false;
@@ -185,12 +185,12 @@ void SendBrakeConfigLive()
             }
             UpdateUi(s => s.MouseEmu.LoadSilently(cfg.Enabled, cfg.FunkyIndex, cfg.FunkyCount));
         }
-void OnMouseConfigChanged()
+        void OnMouseConfigChanged()
         {
             mousePending = true;
             MarkDirty();
         }
-void SendMouseConfigLive()
+        void SendMouseConfigLive()
         {
             if (!mousePending || updateRunning != 0) return;
             mousePending = false;
@@ -213,7 +213,7 @@ void SendMouseConfigLive()
             }
             UpdateUi(s => s.BiteAdjust.LoadSilently(cfg.Enabled, cfg.Inputs));
         }
-void OnBiteAdjustConfigChanged()
+        void OnBiteAdjustConfigChanged()
         {
             if (updateRunning != 0) return;
             var s = settings;
@@ -866,7 +866,7 @@ void OnBiteAdjustConfigChanged()
                 live.AddRange(s.BiteAdjust.Slots);
                 foreach (var m in s.MultiLinks) live.AddRange(m.Slots);
                 liveAssignSlots = live;
-              ApplyPositionHighlights(s);
+                ApplyPositionHighlights(s);
             });
             RefreshDeviceStatus();
             RefreshAnalog();
@@ -915,7 +915,7 @@ void OnBiteAdjustConfigChanged()
                 if (a[i].Key != b[i].Key || a[i].Label != b[i].Label || a[i].IsHeader != b[i].IsHeader) return false;
             return true;
         }
-private void BuildDashItems()
+        private void BuildDashItems()
         {
             var s = settings;
             if (s == null || s.DashItems.Count > 0) return;

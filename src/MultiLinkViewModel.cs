@@ -259,7 +259,7 @@ namespace FenviFen
                     // Layer/Input budget (2×12 = 24 > 20) — pull both back so the sums still fit.
                     ClampToLimits();
                     SyncLabels();
-                OnChanged(nameof(SelectedRotary));
+                    OnChanged(nameof(SelectedRotary));
                     OnChanged(nameof(RotaryDisplay));
                     UpdateInputVisibility();
                     OnChanged(nameof(BudgetText)); OnChanged(nameof(InputCount));
