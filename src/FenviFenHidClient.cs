@@ -334,7 +334,7 @@ namespace FenviFen
         public bool TryReadReportBitCount(out int count, out string error)
         {
             count = 0;
-            if (!TryReadPayload(0x0A, out byte[] payload, out int length, out error))
+            if (!TryReadPayload(ParamReportBitCount, out byte[] payload, out int length, out error))
                 return false;
             if (length < 1) { error = "Report bit count response too short."; return false; }
             count = payload[0];
@@ -345,7 +345,7 @@ namespace FenviFen
         public bool TryReadFeatures(out int mask, out string error)
         {
             mask = 0;
-            if (!TryReadPayload(0x0F, out byte[] payload, out int length, out error))
+            if (!TryReadPayload(ParamFeatures, out byte[] payload, out int length, out error))
                 return false;
             if (length < 2) { error = "Features response too short."; return false; }
             // The mask is 16-bit little-endian. For example, bytes 0x18 0x01 give 0x0118, which is
@@ -398,7 +398,7 @@ namespace FenviFen
         public bool TryReadCombiCount(out int count, out string error)
         {
             count = 0;
-            if (!TryReadPayload(0x0B, 0xFF, out byte[] payload, out int length, out error))
+            if (!TryReadPayload(ParamCombi, 0xFF, out byte[] payload, out int length, out error))
                 return false;
             if (length < 2) { error = "Combi count response too short."; return false; }
             // The count is in the second payload byte; payload[0] is not used here.
@@ -426,7 +426,7 @@ namespace FenviFen
         public bool TryReadCombi(int inst, out CombiConfig cfg, out string error)
         {
             cfg = null;
-            if (!TryReadPayload(0x0B, (byte)inst, out byte[] p, out int len, out error)) return false;
+            if (!TryReadPayload(ParamCombi, (byte)inst, out byte[] p, out int len, out error)) return false;
             // Ten header bytes are needed ([0] is not read, [1]..[9] are fields). Inputs beyond
             // the declared count or the received bytes read back as InputNone, so Inputs always
             // has CombiMaxInputs entries.
@@ -459,14 +459,14 @@ namespace FenviFen
             data[4] = slots; data[5] = (byte)n;
             data[6] = layerCw; data[7] = layerCcw; data[8] = fn;
             for (int i = 0; i < n; i++) data[9 + i] = (inputs != null && i < inputs.Length) ? inputs[i] : InputNone;
-            return TrySetDevInfo(0x0B, data, out error);
+            return TrySetDevInfo(ParamCombi, data, out error);
         }
 
         /// <summary>Read the per-rotary mode bytes (INFO 0D).</summary>
         public bool TryReadRotaryModes(out byte[] modes, out string error)
         {
             modes = null;
-            if (!TryReadPayload(0x0D, out byte[] payload, out int length, out error))
+            if (!TryReadPayload(ParamRotaryMode, out byte[] payload, out int length, out error))
                 return false;
             if (length < 1)
             {
@@ -1092,7 +1092,7 @@ namespace FenviFen
                         // Anything that is not a full-length status report is skipped until the
                         // 500 ms deadline. A single 300 ms read timeout ends the wait early.
                         if (read < StatusMinLength || buf[0] != ReportId || buf[1] != RepStatus) continue;
-                        var ml = new byte[8];
+                        var ml = new byte[StatusMultiSlots];
                         // Only the 8 bytes from StatusMultiOffset (20..27) are returned; the rest
                         // of the report is discarded.
                         Array.Copy(buf, StatusMultiOffset, ml, 0, ml.Length);
