@@ -149,9 +149,9 @@ namespace FenviFen
         private volatile List<int> standardBits = new List<int>();
         private readonly object assignLock = new object();
         private readonly object statusRefreshLock = new object();
-        private readonly int[] rotaryPositions = new int[16];
-        private readonly int[] multiLinkPositions = new int[8];
-        private readonly int[] prevMultiLinkPos = new int[8];
+        private readonly int[] rotaryPositions = new int[FenviFenHidClient.StatusRotSlots];
+        private readonly int[] multiLinkPositions = new int[FenviFenHidClient.StatusMultiSlots];
+        private readonly int[] prevMultiLinkPos = new int[FenviFenHidClient.StatusMultiSlots];
         private readonly bool[] lbPulseLast = new bool[8];
         private readonly string[] lowerBarLastVal = new string[3];
         private readonly int[] lowerBarChangeTick = new int[] { -100000, -100000, -100000 };

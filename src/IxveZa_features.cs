@@ -1281,7 +1281,7 @@ namespace FenviFen
                 bool on = false;
                 if (idx != 0xFF)
                 {
-                    int byteIdx = 3 + (idx >> 3);
+                    int byteIdx = FenviFenHidClient.RawInputDataOffset + (idx >> 3);
                     on = byteIdx < report.Length && (report[byteIdx] >> (idx & 7) & 1) != 0;
                 }
                 if (on != slot.IsPressed)
@@ -1502,7 +1502,7 @@ namespace FenviFen
         {
             if (report.Length < 2) return;
 
-            if (report[0] == 3) // live button state
+            if (report[0] == FenviFenHidClient.GameReportId) // live button state
             {
                 UpdateLiveBoxes(report);
                 UpdateLowerBarPulses(report);
@@ -1510,26 +1510,26 @@ namespace FenviFen
                 OnButtonReport(report);
                 return;
             }
-            if (report[0] == 0x5A && report[1] == 0x86)
+            if (report[0] == FenviFenHidClient.ReportId && report[1] == FenviFenHidClient.RepRawInput)
             {
                 UpdateRawFeedback(report);
                 return;
             }
-            if (report[0] != 0x5A || report[1] != 0x85)
+            if (report[0] != FenviFenHidClient.ReportId || report[1] != FenviFenHidClient.RepStatus)
                 return;
-            if (report.Length < 36) return;
-            CopyPositions(report, 3, rotaryPositions);
-            CopyPositions(report, 20, multiLinkPositions);
+            if (report.Length < FenviFenHidClient.StatusMinLength) return;
+            CopyPositions(report, FenviFenHidClient.StatusRotOffset, rotaryPositions);
+            CopyPositions(report, FenviFenHidClient.StatusMultiOffset, multiLinkPositions);
             UpdatePositionHighlights();
             UpdateLowerBarChanges();
             // Live preset echo.
-            if (33 < report.Length)
+            if (FenviFenHidClient.StatusAnalogOffset < report.Length)
             {
-                int mode = report[33];
-                if (mode < 4 && mode != analogActivePreset)
+                int preset = report[FenviFenHidClient.StatusAnalogOffset];
+                if (preset < 4 && preset != analogActivePreset)
                 {
-                    analogActivePreset = mode;
-                    UpdateUi(s => s.AnalogSettings.SetActivePresetSilently(mode));
+                    analogActivePreset = preset;
+                    UpdateUi(s => s.AnalogSettings.SetActivePresetSilently(preset));
                 }
             }
             // Live bite-point echo (bytes 34-35, little-endian).
@@ -1548,38 +1548,38 @@ namespace FenviFen
             }
 
             // Launch control and brake magic state.
-            if (44 < report.Length)
+            if (FenviFenHidClient.StatusLaunchOffset < report.Length)
             {
-                int va = report[44];
-                if (va != launchActive)
+                int la = report[FenviFenHidClient.StatusLaunchOffset];
+                if (la != launchActive)
                 {
-                    launchActive = va;
-                    UpdateUi(s => { s.LaunchControl.Active = va >= 2; s.LaunchControl.Preparing = va == 1; });
+                    launchActive = la;
+                    UpdateUi(s => { s.LaunchControl.Active = la >= 2; s.LaunchControl.Preparing = la == 1; });
                 }
             }
-            if (57 < report.Length)
+            if (FenviFenHidClient.StatusLaunchOutOffset + 1 < report.Length)
             {
-                int lo = report[56] | (report[57] << 8);
+                int lo = report[FenviFenHidClient.StatusLaunchOutOffset] | (report[FenviFenHidClient.StatusLaunchOutOffset + 1] << 8);
                 launchOutput = lo;
                 UpdateUi(s => s.LaunchControl.Output = lo);
             }
-            if (45 < report.Length)
+            if (FenviFenHidClient.StatusBrakeOffset < report.Length)
             {
-                int ba = report[45];
+                int ba = report[FenviFenHidClient.StatusBrakeOffset];
                 if (ba != brakeActive)
                 {
                     brakeActive = ba;
                     UpdateUi(s => s.BrakeMagic.Active = ba != 0);
                 }
             }
-            if (59 < report.Length)
+            if (FenviFenHidClient.StatusBrakeOutOffset + 1 < report.Length)
             {
-                int bo = report[58] | (report[59] << 8);
+                int bo = report[FenviFenHidClient.StatusBrakeOutOffset] | (report[FenviFenHidClient.StatusBrakeOutOffset + 1] << 8);
                 UpdateUi(s => s.BrakeMagic.Output = bo);
             }
-            if (61 < report.Length)
+            if (FenviFenHidClient.StatusBrakeLevelOffset + 1 < report.Length)
             {
-                int bl = report[60] | (report[61] << 8);
+                int bl = report[FenviFenHidClient.StatusBrakeLevelOffset] | (report[FenviFenHidClient.StatusBrakeLevelOffset + 1] << 8);
                 brakeLevel = bl;
                 if (bl != lastSentBrakeLevel && Environment.TickCount - lastBrakeSendMs > 300)
                 {
@@ -1587,36 +1587,36 @@ namespace FenviFen
                     UpdateUi(s => s.BrakeMagic.SetLevelSilently(bl));
                 }
             }
-            if (52 < report.Length)
+            if (FenviFenHidClient.StatusMouseOffset < report.Length)
             {
-                int cb = report[52];
-                if (cb != mouseActive)
+                int ma = report[FenviFenHidClient.StatusMouseOffset];
+                if (ma != mouseActive)
                 {
-                    mouseActive = cb;
-                    UpdateUi(s => s.MouseEmu.Active = cb != 0);
+                    mouseActive = ma;
+                    UpdateUi(s => s.MouseEmu.Active = ma != 0);
                 }
             }
-            if (53 < report.Length)
+            if (FenviFenHidClient.StatusBrakeHoldOffset < report.Length)
             {
-                int ca = report[53];
-                if (ca != brakeHoldActive)
+                int bh = report[FenviFenHidClient.StatusBrakeHoldOffset];
+                if (bh != brakeHoldActive)
                 {
-                    brakeHoldActive = ca;
-                    UpdateUi(s => s.BrakeHold.Active = ca != 0);
+                    brakeHoldActive = bh;
+                    UpdateUi(s => s.BrakeHold.Active = bh != 0);
                 }
             }
-            if (54 < report.Length)
+            if (FenviFenHidClient.StatusBiteAdjustOffset < report.Length)
             {
-                int ba = report[54];
+                int ba = report[FenviFenHidClient.StatusBiteAdjustOffset];
                 if (ba != biteAdjustActive)
                 {
                     biteAdjustActive = ba;
                     UpdateUi(s => s.BiteAdjust.Active = ba != 0);
                 }
             }
-            if (55 < report.Length)
+            if (FenviFenHidClient.StatusAutoButtonOffset < report.Length)
             {
-                int ab = report[55];
+                int ab = report[FenviFenHidClient.StatusAutoButtonOffset];
                 if (ab != autoButtonActive)
                 {
                     autoButtonActive = ab;
@@ -1625,11 +1625,11 @@ namespace FenviFen
             }
 
             // MCU load — main-loop rate and total CPU load.
-            if (51 < report.Length)
+            if (FenviFenHidClient.StatusLoadOffset + 1 < report.Length)
             {
-                int o = 46;
+                int o = FenviFenHidClient.StatusLoopHzOffset;
                 int hz = report[o] | (report[o + 1] << 8) | (report[o + 2] << 16) | (report[o + 3] << 24);
-                int permille = report[50] | (report[51] << 8);
+                int permille = report[FenviFenHidClient.StatusLoadOffset] | (report[FenviFenHidClient.StatusLoadOffset + 1] << 8);
                 mcuLoopHz = hz;
                 mcuLoadPermille = permille;
                 if (Environment.TickCount - lastMcuUiMs > LowerBarFlashMs)
@@ -1644,7 +1644,7 @@ namespace FenviFen
             // Calibration capture: raw channel words and the device timer feed the linearizer.
             if (capturing)
             {
-                int analogAt = 36, timerAt = 40;
+                int analogAt = FenviFenHidClient.StatusRawCapOffset, timerAt = FenviFenHidClient.StatusRawTickOffset;
                 if (timerAt + 3 < report.Length)
                 {
                     int[] adc = new int[analogChannelCount];
