@@ -391,7 +391,7 @@ namespace FenviFen
             bool haveCal = hid.TryReadClutchCalibrated(out calibrated, out error);
             // Activation-point mode: clamp the activation point to 10-90 % and show it on the slider.
             int sliderValue;
-            if (cfg.ModeType == 2)
+            if (cfg.ModeType == FenviFenHidClient.AnalogTypeButton)
             {
                 int act = cfg.ActivationPoint;
                 if (act < 1000) act = 1000;
@@ -751,14 +751,14 @@ namespace FenviFen
             int f = hid.TryReadFeatures(out bits, out error) ? bits : 0;
             UpdateUi(s =>
             {
-                s.HasRotaryConfig = (f & 0x01) != 0;
-                s.HasMultiLink = (f & 0x02) != 0;
-                s.HasAnalog = (f & 0x08) != 0;
-                s.HasLaunchControl = (f & 0x10) != 0;
-                s.HasBrakeMagic = (f & 0x20) != 0;
-                s.HasBrakeHold = (f & 0x40) != 0;
-                s.HasAdvInput = (f & 0x80) != 0;
-                s.HasMouseEmu = (f & 0x0100) != 0;
+                s.HasRotaryConfig = (f & FenviFenHidClient.FeatRotaryConfig) != 0;
+                s.HasMultiLink = (f & FenviFenHidClient.FeatMultiLink) != 0;
+                s.HasAnalog = (f & FenviFenHidClient.FeatAnalog) != 0;
+                s.HasLaunchControl = (f & FenviFenHidClient.FeatLaunch) != 0;
+                s.HasBrakeMagic = (f & FenviFenHidClient.FeatBrakeMagic) != 0;
+                s.HasBrakeHold = (f & FenviFenHidClient.FeatBrakeHold) != 0;
+                s.HasAdvInput = (f & FenviFenHidClient.FeatAdvButtons) != 0;
+                s.HasMouseEmu = (f & FenviFenHidClient.FeatMouseEmu) != 0;
             });
         }
         private void RefreshRotaries()
@@ -833,7 +833,7 @@ namespace FenviFen
                             FeaturesText = r.FeaturesText,
                             ModeChanged = OnRotaryModeChanged
                         };
-                        rvm.SetModeSilently(rotModes == null || r.Index >= rotModes.Length || rotModes[r.Index] == 0x01);
+                        rvm.SetModeSilently(rotModes == null || r.Index >= rotModes.Length || rotModes[r.Index] == FenviFenHidClient.RotModePosition);
                         s.Rotaries.Add(rvm);
                     }
                 }
@@ -1020,7 +1020,7 @@ namespace FenviFen
         private void ApplyRotaryMode(int index, bool positionMode)
         {
             string error;
-            if (!hid.TrySetRotaryMode(index, positionMode ? (byte)1 : (byte)0, out error))
+            if (!hid.TrySetRotaryMode(index, positionMode ? FenviFenHidClient.RotModePosition : FenviFenHidClient.RotModeIncremental, out error))
                 SimHub.Logging.Current.Info("[FenviFen Plugin] Set rotary mode failed: " + error);
             RefreshDeviceStatus();
             MarkDirty();
@@ -1051,7 +1051,7 @@ namespace FenviFen
             if (regions != null)
             {
                 foreach (var reg in regions)
-                    if (reg.Type == 2 && reg.Index == index)
+                    if (reg.Type == FenviFenHidClient.RegionIncremental && reg.Index == index)
                         for (int b = reg.BitOffset; b < reg.BitOffset + reg.BitCount; b++) bits.Add(b);
             }
             if (bits.Count == 0) return result;
@@ -1149,20 +1149,20 @@ namespace FenviFen
                 if (!seenRegions.Add(key)) continue;
                 switch (region.Type)
                 {
-                    case 0:
+                    case FenviFenHidClient.RegionStandard:
                         addAll(standardRow, region);
                         for (int b = region.BitOffset; b < region.BitOffset + region.BitCount; b++) stdBits.Add(b);
                         break;
-                    case 1:
+                    case FenviFenHidClient.RegionAnalog:
                         addAll(analogRow, region);
                         break;
-                    case 2:
+                    case FenviFenHidClient.RegionIncremental:
                         addNew(rowFor(incRows, incremental, "Rotary", region), region);
                         break;
-                    case 3:
+                    case FenviFenHidClient.RegionAbsPosition:
                         addNew(rowFor(absRows, absolute, "Rotary", region), region);
                         break;
-                    case 4:
+                    case FenviFenHidClient.RegionCombi:
                         addNew(rowFor(linkRows, multiLink, "Multi-link", region), region);
                         break;
                 }
@@ -1538,7 +1538,7 @@ namespace FenviFen
             {
                 int deviceBp = report[bpAt] | (report[bpAt + 1] << 8);
                 bitePoint = deviceBp;
-                if ((analogModeType == 0 || analogModeType == 1) &&
+                if ((analogModeType == FenviFenHidClient.AnalogTypeMasterSlave || analogModeType == FenviFenHidClient.AnalogTypeCombined) &&
                     deviceBp != lastSentBitePoint &&
                     Environment.TickCount - lastBiteSendMs > 300)
                 {
@@ -1902,7 +1902,7 @@ namespace FenviFen
                 {
                     foreach (var reg in regions)
                     {
-                        if (reg.Type != 4 || reg.Index != inst) continue;
+                        if (reg.Type != FenviFenHidClient.RegionCombi || reg.Index != inst) continue;
                         for (int b = reg.BitOffset; b < reg.BitOffset + reg.BitCount; b++)
                         {
                             if (ReadReportBit(report, b))
@@ -1968,7 +1968,7 @@ namespace FenviFen
             if (regions == null) return 0xFF;
             foreach (var reg in regions)
             {
-                if ((reg.Type == 2 || reg.Type == 3) && bit >= reg.BitOffset && bit < reg.BitOffset + reg.BitCount)
+                if ((reg.Type == FenviFenHidClient.RegionIncremental || reg.Type == FenviFenHidClient.RegionAbsPosition) && bit >= reg.BitOffset && bit < reg.BitOffset + reg.BitCount)
                     return reg.Index;
             }
             return 0xFF;
@@ -1979,7 +1979,7 @@ namespace FenviFen
             var regions = reportRegions;
             if (regions == null) return false;
             foreach (var reg in regions)
-                if (reg.Type == 3 && bit >= reg.BitOffset && bit < reg.BitOffset + reg.BitCount) return true;
+                if (reg.Type == FenviFenHidClient.RegionAbsPosition && bit >= reg.BitOffset && bit < reg.BitOffset + reg.BitCount) return true;
             return false;
         }
 

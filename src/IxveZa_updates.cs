@@ -69,7 +69,7 @@ namespace FenviFen
         // In button mode (analog mode 2) the bite-point slider holds the activation point.
         private bool TrySendBitePoint(int bp, out string error)
         {
-            return analogModeType == 2
+            return analogModeType == FenviFenHidClient.AnalogTypeButton
                 ? hid.TrySetAnalogActivation(bp, out error)
                 : hid.TrySetBitePoint(bp, out error);
         }
