@@ -1659,7 +1659,7 @@ namespace FenviFen
                         if (linearizer != null) linearizer.AddSample(ticks, adc);
                         p0 = linearizer != null ? linearizer.PullCount(0) : 0;
                         p1 = linearizer != null && analogChannelCount > 1 ? linearizer.PullCount(1) : 0;
-                        done = linearizer != null && linearizer.TargetReached(10);
+                        done = linearizer != null && linearizer.TargetReached(LinearizeViewModel.Target);
                     }
                     if (done)
                     {

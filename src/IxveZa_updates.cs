@@ -744,7 +744,7 @@ namespace FenviFen
                         return;
                     }
                     var preset = JsonConvert.DeserializeObject<DevicePreset>(File.ReadAllText(path));
-                    if (preset == null || (preset.Format != "IxveZa-Preset" && preset.Format != "PE-DeviceHub-Preset"))
+                    if (preset == null || (preset.Format != DevicePreset.ExpectedFormat && preset.Format != DevicePreset.LegacyFormat))
                     {
                         NotifyUser("That file is not a FenviFen Plugin preset.", false);
                         return;
@@ -953,7 +953,7 @@ namespace FenviFen
         // Pull counter while capturing: completed out-and-back pulls of the 10 required.
         private static string PullLine(int channel, int count)
         {
-            return string.Format("{0} / {1}", count, 10);
+            return string.Format("{0} / {1}", count, LinearizeViewModel.Target);
         }
 
         // Identity LUT and full raw range, so the capture sees the unprocessed signal.
