@@ -31,12 +31,12 @@ namespace FenviFen
 
         public List<AdvButtonModeOption> ModeOptions { get; } = new List<AdvButtonModeOption>
         {
-            new AdvButtonModeOption { Name = "Normal", Mode = 0 },
-            new AdvButtonModeOption { Name = "Toggle", Mode = 1 },
-            new AdvButtonModeOption { Name = "Double latch", Mode = 2 },
-            new AdvButtonModeOption { Name = "Multi-pulse", Mode = 3 },
-            new AdvButtonModeOption { Name = "Linked multi-pulse", Mode = 4 },
-            new AdvButtonModeOption { Name = "Double-shift protection", Mode = 5 },
+            new AdvButtonModeOption { Name = "Normal", Mode = FenviFenHidClient.AdvModeNormal },
+            new AdvButtonModeOption { Name = "Toggle", Mode = FenviFenHidClient.AdvModeToggle },
+            new AdvButtonModeOption { Name = "Double latch", Mode = FenviFenHidClient.AdvModeDoubleLatch },
+            new AdvButtonModeOption { Name = "Multi-pulse", Mode = FenviFenHidClient.AdvModeMultiPulse },
+            new AdvButtonModeOption { Name = "Linked multi-pulse", Mode = FenviFenHidClient.AdvModeLinkedPulse },
+            new AdvButtonModeOption { Name = "Double-shift protection", Mode = FenviFenHidClient.AdvModeDblShift },
         };
 
         /// <summary>
@@ -88,14 +88,14 @@ namespace FenviFen
             }
         }
 
-        public bool PulseVisible { get { return _mode != null && (_mode.Mode == 3 || _mode.Mode == 4); } }
+        public bool PulseVisible { get { return _mode != null && (_mode.Mode == FenviFenHidClient.AdvModeMultiPulse || _mode.Mode == FenviFenHidClient.AdvModeLinkedPulse); } }
         /// <summary>Linked multi-pulse only — multi-pulse has no target input.</summary>
-        public bool TargetVisible { get { return _mode != null && _mode.Mode == 4; } }
+        public bool TargetVisible { get { return _mode != null && _mode.Mode == FenviFenHidClient.AdvModeLinkedPulse; } }
 
         /// <summary>
         /// With no mode selected, 0 (Normal) is reported.
         /// </summary>
-        public byte ModeValue { get { return _mode == null ? (byte)0 : _mode.Mode; } }
+        public byte ModeValue { get { return _mode == null ? FenviFenHidClient.AdvModeNormal : _mode.Mode; } }
         public byte TargetValue { get { return Target.Index; } }
 
         public int PulseCount

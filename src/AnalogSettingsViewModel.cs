@@ -55,10 +55,10 @@ namespace FenviFen
     {
         public List<AnalogModeOption> ModeOptions { get; } = new List<AnalogModeOption>
         {
-            new AnalogModeOption{ Name = "Master-slave dual clutch", Type = 0 },
-            new AnalogModeOption{ Name = "Combined dual-clutch", Type = 1 },
-            new AnalogModeOption{ Name = "Button", Type = 2 },
-            new AnalogModeOption{ Name = "Throttle & Brake", Type = 3 },
+            new AnalogModeOption{ Name = "Master-slave dual clutch", Type = FenviFenHidClient.AnalogTypeMasterSlave },
+            new AnalogModeOption{ Name = "Combined dual-clutch", Type = FenviFenHidClient.AnalogTypeCombined },
+            new AnalogModeOption{ Name = "Button", Type = FenviFenHidClient.AnalogTypeButton },
+            new AnalogModeOption{ Name = "Throttle & Brake", Type = FenviFenHidClient.AnalogTypeSeparate },
         };
         public ObservableCollection<AnalogChannelOption> MasterChannelOptions { get; } = new ObservableCollection<AnalogChannelOption>();
         public ObservableCollection<PresetButtonViewModel> Presets { get; } = new ObservableCollection<PresetButtonViewModel>();
@@ -140,21 +140,21 @@ namespace FenviFen
         void UpdateEnables()
         {
             // With no selected mode this falls back to type 0, the master-slave layout.
-            byte type = _mode != null ? _mode.Type : (byte)0;
-            bool thb = (type == 3);
-            MasterChannelEnabled = (type == 0 || thb);                   // T&B uses it to pick which channel is the throttle
+            byte type = _mode != null ? _mode.Type : FenviFenHidClient.AnalogTypeMasterSlave;
+            bool thb = (type == FenviFenHidClient.AnalogTypeSeparate);
+            MasterChannelEnabled = (type == FenviFenHidClient.AnalogTypeMasterSlave || thb);                   // T&B uses it to pick which channel is the throttle
             ChannelSelectLabel = thb ? "Throttle channel" : "Master channel";
             ValueSliderVisible = !thb;                                   // no bite/ratio for T&B
-            PresetsVisible = (type == 0 || type == 1);                   // no ratio presets in button / T&B
+            PresetsVisible = (type == FenviFenHidClient.AnalogTypeMasterSlave || type == FenviFenHidClient.AnalogTypeCombined);                   // no ratio presets in button / T&B
             // The range changes here, but the raw value is not clamped to it.
-            if (type == 2) { ValueLabel = "Activation point"; SliderMin = 1000; SliderMax = 9000; ValueDecimals = 0; }
+            if (type == FenviFenHidClient.AnalogTypeButton) { ValueLabel = "Activation point"; SliderMin = 1000; SliderMax = 9000; ValueDecimals = 0; }
             else { ValueLabel = "Bite point"; SliderMin = 0; SliderMax = 10000; ValueDecimals = 1; }
             switch (type)
             {
-                case 0: ModeDescription = "Master-slave dual clutch — the master paddle controls the clutch; the slave paddle blends in, scaled up to the bite point."; break;
-                case 1: ModeDescription = "Combined dual-clutch — each paddle on its own reaches the bite point; pulling both together reaches 100%."; break;
-                case 2: ModeDescription = "Button — each paddle is an on/off input that triggers once it is pushed past the activation point."; break;
-                case 3: ModeDescription = "Throttle & Brake — each paddle is reported as its own independent analog axis (throttle / brake). Pick which channel is the throttle to swap them."; break;
+                case FenviFenHidClient.AnalogTypeMasterSlave: ModeDescription = "Master-slave dual clutch — the master paddle controls the clutch; the slave paddle blends in, scaled up to the bite point."; break;
+                case FenviFenHidClient.AnalogTypeCombined: ModeDescription = "Combined dual-clutch — each paddle on its own reaches the bite point; pulling both together reaches 100%."; break;
+                case FenviFenHidClient.AnalogTypeButton: ModeDescription = "Button — each paddle is an on/off input that triggers once it is pushed past the activation point."; break;
+                case FenviFenHidClient.AnalogTypeSeparate: ModeDescription = "Throttle & Brake — each paddle is reported as its own independent analog axis (throttle / brake). Pick which channel is the throttle to swap them."; break;
             }
             // Must run after ValueDecimals is set so the readout uses the new precision.
             UpdateValueText(_lastRaw);

@@ -25,7 +25,7 @@ namespace FenviFen
         public Action<string> DuplicateWarning { get; set; }
         public Action<int, string> PositionNameEdited { get; set; }
         public Action<string> TitleEdited { get; set; }
-        private byte _mode = 1;                   // default DUAL
+        private byte _mode = FenviFenHidClient.CombiModeDual;                   // default DUAL
         private int _layerCount = MaxSlots;
         private int _inputCount = 2;
         private bool _hasAbsolute;
@@ -199,10 +199,10 @@ namespace FenviFen
                 if (_modeOptions == null)
                 {
                     var list = new List<CombiModeOption>();
-                    if (_hasAbsolute) list.Add(new CombiModeOption { Name = "Absolute rotary", Value = 0 });
-                    list.Add(new CombiModeOption { Name = "Dual control", Value = 1 });
-                    list.Add(new CombiModeOption { Name = "Single control", Value = 2 });
-                    list.Add(new CombiModeOption { Name = "FN – 2 Layers", Value = 3 });
+                    if (_hasAbsolute) list.Add(new CombiModeOption { Name = "Absolute rotary", Value = FenviFenHidClient.CombiModeAbsolute });
+                    list.Add(new CombiModeOption { Name = "Dual control", Value = FenviFenHidClient.CombiModeDual });
+                    list.Add(new CombiModeOption { Name = "Single control", Value = FenviFenHidClient.CombiModeSingle });
+                    list.Add(new CombiModeOption { Name = "FN – 2 Layers", Value = FenviFenHidClient.CombiModeFn });
                     _modeOptions = list;
                 }
                 return _modeOptions;
@@ -213,7 +213,7 @@ namespace FenviFen
         private void CoerceMode()
         {
             foreach (var o in ModeOptions) { if (o.Value == _mode) return; }
-            _mode = 1;
+            _mode = FenviFenHidClient.CombiModeDual;
         }
 
         public CombiModeOption SelectedMode
@@ -315,16 +315,16 @@ namespace FenviFen
             }
         }
 
-        public bool ShowRotary { get { return _mode == 0; } }
-        public bool ShowLayerCount { get { return _mode == 1 || _mode == 2; } }
+        public bool ShowRotary { get { return _mode == FenviFenHidClient.CombiModeAbsolute; } }
+        public bool ShowLayerCount { get { return _mode == FenviFenHidClient.CombiModeDual || _mode == FenviFenHidClient.CombiModeSingle; } }
         // Single control has exactly 2 inputs (+ / −) used to change the layer — no count.
-        public bool ShowInputCount { get { return _mode != 2; } }
-        public bool ShowLayerNav { get { return _mode == 1; } }
-        public bool ShowFn { get { return _mode == 2 || _mode == 3; } }
+        public bool ShowInputCount { get { return _mode != FenviFenHidClient.CombiModeSingle; } }
+        public bool ShowLayerNav { get { return _mode == FenviFenHidClient.CombiModeDual; } }
+        public bool ShowFn { get { return _mode == FenviFenHidClient.CombiModeSingle || _mode == FenviFenHidClient.CombiModeFn; } }
         // Absolute rotary has no layer count (the position == the layer); dual has the
         // LAYER COUNT box instead — so the slot count info is shown only for Absolute.
         public bool ShowSlotCount { get { return !ShowLayerCount; } }
-        public string SlotCountText { get { return EffectiveSlots() + (_mode == 0 ? " positions" : " layers"); } }
+        public string SlotCountText { get { return EffectiveSlots() + (_mode == FenviFenHidClient.CombiModeAbsolute ? " positions" : " layers"); } }
 
         public string ModeText
         {
@@ -332,9 +332,9 @@ namespace FenviFen
             {
                 switch (_mode)
                 {
-                    case 0: return "The active layer matches the current position of the selected rotary switch.";
-                    case 2: return "Hold FN and use the increment/decrement inputs to change the active layer.";
-                    case 3: return "Hold FN to use Layer 2. Release it to return to Layer 1.";
+                    case FenviFenHidClient.CombiModeAbsolute: return "The active layer matches the current position of the selected rotary switch.";
+                    case FenviFenHidClient.CombiModeSingle: return "Hold FN and use the increment/decrement inputs to change the active layer.";
+                    case FenviFenHidClient.CombiModeFn: return "Hold FN to use Layer 2. Release it to return to Layer 1.";
                     default: return "Switch between layers using dedicated layer buttons.";
                 }
             }
@@ -379,16 +379,16 @@ namespace FenviFen
         //   Dual (1)          → #Layers × #Inputs
         //   Single (2)        → #Layers ×   2       (the + / − inputs)
         //   FN – 2 Layers (3) →   2     × #Inputs   (FN + each input is one output on each layer)
-        private int EffectiveN() { return _mode == 2 ? 2 : _inputCount; }
+        private int EffectiveN() { return _mode == FenviFenHidClient.CombiModeSingle ? 2 : _inputCount; }
         private int EffectiveSlots()
         {
             switch (_mode)
             {
                 // Absolute mode uses the rotary's position count; with no rotary it is 0, which
                 // leaves 0 outputs and no position rows.
-                case 0: return _rotary == null ? 0 : _rotary.PositionCount;
+                case FenviFenHidClient.CombiModeAbsolute: return _rotary == null ? 0 : _rotary.PositionCount;
                 // FN mode always has exactly two layers, FN released and FN held.
-                case 3: return 2;
+                case FenviFenHidClient.CombiModeFn: return 2;
                 default: return _layerCount;
             }
         }
@@ -478,7 +478,7 @@ namespace FenviFen
         private void UpdateVisibility()
         {
             ClampToLimits();
-            bool singleSlot = (_mode == 2);
+            bool singleSlot = (_mode == FenviFenHidClient.CombiModeSingle);
             // Single control reuses the first two input slots as Increment and Decrement, so their
             // captions are relabelled rather than using separate slots.
             Inputs[0].Caption = singleSlot ? "Increment" : "Input 1";
@@ -587,7 +587,7 @@ namespace FenviFen
         public void ResetForNew()
         {
             _suppress = true;
-            _mode = 1;
+            _mode = FenviFenHidClient.CombiModeDual;
             _rotary = null;
             _inputCount = 2;
             // Two inputs times 12 layers gives 24 outputs, within 48.
