@@ -152,10 +152,10 @@ namespace FenviFen
         private readonly int[] rotaryPositions = new int[FenviFenHidClient.StatusRotSlots];
         private readonly int[] multiLinkPositions = new int[FenviFenHidClient.StatusMultiSlots];
         private readonly int[] prevMultiLinkPos = new int[FenviFenHidClient.StatusMultiSlots];
-        private readonly bool[] lbPulseLast = new bool[8];
+        private readonly bool[] lowerBarPulseLast = new bool[8];
         private readonly string[] lowerBarLastVal = new string[3];
         private readonly int[] lowerBarChangeTick = new int[] { -100000, -100000, -100000 };
-        private readonly bool[] lbInputActiveLast = new bool[3];
+        private readonly bool[] lowerBarInputActiveLast = new bool[3];
         private string dashVersion = "";
         private readonly List<string> registeredPropNames = new List<string>();
         private readonly object combiWriteLock = new object();

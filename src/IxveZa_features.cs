@@ -1175,7 +1175,7 @@ namespace FenviFen
                 ? "⚠ The report reaches Button " + maxBit + ", past the 128-button limit — those inputs are dropped. Reduce a combination feature's outputs or switch some rotaries back to Encoder mode."
                 : "";
             standardBits = stdBits;
-            System.Array.Clear(lbPulseLast, 0, lbPulseLast.Length);
+            System.Array.Clear(lowerBarPulseLast, 0, lowerBarPulseLast.Length);
             UpdateUi(s =>
             {
                 boxByBit = newBoxByBit;
@@ -1330,9 +1330,9 @@ namespace FenviFen
                 }
                 if (advChanged != null)
                 {
-                    AdvButtonRowViewModel[] rows2 = advRowByBit;
+                    AdvButtonRowViewModel[] rows = advRowByBit;
                     foreach (int b in advChanged)
-                        if (b < rows2.Length && rows2[b] != null) rows2[b].IsPressed = advLast[b];
+                        if (b < rows.Length && rows[b] != null) rows[b].IsPressed = advLast[b];
                 }
             });
         }
@@ -1364,7 +1364,7 @@ namespace FenviFen
             for (int i = 0; i < rotaryPositions.Length; i++) rotaryPositions[i] = -1;
             for (int i = 0; i < multiLinkPositions.Length; i++) multiLinkPositions[i] = -1;
             for (int i = 0; i < prevMultiLinkPos.Length; i++) prevMultiLinkPos[i] = -2;
-            System.Array.Clear(lbPulseLast, 0, lbPulseLast.Length); // fresh device = fresh edges
+            System.Array.Clear(lowerBarPulseLast, 0, lowerBarPulseLast.Length); // fresh device = fresh edges
         }
 
         // Register the dashboard properties for every rotary + each combi instance.
@@ -1914,8 +1914,8 @@ namespace FenviFen
                         if (active) break;
                     }
                 }
-                if (active && !lbInputActiveLast[bar]) lowerBarChangeTick[bar] = Environment.TickCount;
-                lbInputActiveLast[bar] = active;
+                if (active && !lowerBarInputActiveLast[bar]) lowerBarChangeTick[bar] = Environment.TickCount;
+                lowerBarInputActiveLast[bar] = active;
             }
         }
 

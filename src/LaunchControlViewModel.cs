@@ -35,7 +35,7 @@ namespace FenviFen
         public AssignSlotViewModel TimeUp { get; }
         public AssignSlotViewModel TimeDn { get; }
         // Every adjust-button slot, in AdjustInputIndices order.
-        public System.Collections.Generic.List<AssignSlotViewModel> AdjustSlots { get; }
+        public List<AssignSlotViewModel> AdjustSlots { get; }
 
         public bool AdjustEnabled
         {
@@ -119,7 +119,7 @@ namespace FenviFen
             BiteDn01 = new AssignSlotViewModel { Caption = "Bite-point −0.1%" };
             TimeUp = new AssignSlotViewModel { Caption = "Time +0.1s" };
             TimeDn = new AssignSlotViewModel { Caption = "Time −0.1s" };
-            AdjustSlots = new System.Collections.Generic.List<AssignSlotViewModel>
+            AdjustSlots = new List<AssignSlotViewModel>
                 { BiteUp10, BiteDn10, BiteUp1, BiteDn1, BiteUp01, BiteDn01, TimeUp, TimeDn };
             // Every slot shares the same handlers; the slot passed in identifies which one to
             // update.
@@ -160,10 +160,10 @@ namespace FenviFen
             // Byte order must match AdjustSlots and the order LoadSilently reads back; reordering
             // either breaks round trips.
             return new byte[] {
-                (byte)BiteUp10.Index, (byte)BiteDn10.Index,
-                (byte)BiteUp1.Index, (byte)BiteDn1.Index,
-                (byte)BiteUp01.Index, (byte)BiteDn01.Index,
-                (byte)TimeUp.Index, (byte)TimeDn.Index
+                BiteUp10.Index, BiteDn10.Index,
+                BiteUp1.Index, BiteDn1.Index,
+                BiteUp01.Index, BiteDn01.Index,
+                TimeUp.Index, TimeDn.Index
             };
         }
 
