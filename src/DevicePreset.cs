@@ -53,10 +53,10 @@ namespace FenviFen
 
         public sealed class AnalogSection
         {
-            public int ModeType;     // 0 static, 1 dynamic, 2 progressive
+            public int ModeType;     // 0 master-slave, 1 combined, 2 button, 3 throttle & brake
             public int ActivePreset; // 0..2
             public int MasterChannel; // SisoChanSettings master slot 0..7
-            public int Activation;   // 0..7
+            public int Activation;   // activation point 0..10000
             /// <summary>
             /// Exactly three entries, one per preset slot, matching the 0..2 range of ActivePreset.
             /// </summary>
@@ -70,7 +70,7 @@ namespace FenviFen
             public int BitePoint;   // analog %
             public int ReleaseMs;   // 0..5000
             public bool AdjustEnabled;
-            public byte[] AdjustInputs; // exactly 2, 255 = none
+            public byte[] AdjustInputs; // exactly 8, 255 = none
         }
 
         public sealed class BrakeSection
@@ -90,14 +90,14 @@ namespace FenviFen
         public sealed class BrakeHoldSection
         {
             public bool Enabled;
-            public int Level;        // 0..100 analog %
+            public int Level;        // hundredths of % (0..10000)
             public int SpeedKmh;     // 0..255
         }
 
         public sealed class BiteAdjustSection
         {
             public bool Enabled;
-            public byte[] Inputs;    // exactly 4, each 0..(limit-1) or 255 = none
+            public byte[] Inputs;    // exactly 8, each 0..(limit-1) or 255 = none
         }
 
         public sealed class AutoButtonSection
@@ -116,11 +116,11 @@ namespace FenviFen
         {
             public int Inst;
             public bool Enabled;
-            public byte Mode;        // 0 simple, 1 multi
+            public byte Mode;        // 0 absolute, 1 dual, 2 single, 3 FN
             public byte RotaryIdx;   // 0..7
-            public byte Slots;       // smallest supported slot count; device clamps
-            public byte InputCount;  // generate slot count; device clamps
-            public byte[] Inputs;    // up to 24, 255 = none
+            public byte Slots;       // layer count; device clamps
+            public byte InputCount;  // input count; device clamps
+            public byte[] Inputs;    // up to 20, 255 = none
             /// <summary>
             /// Layer and function overrides default to 255 (none), so older files that lack them
             /// leave the device unchanged.
@@ -139,7 +139,7 @@ namespace FenviFen
         public sealed class AdvBit
         {
             public int Idx;          // 0..23
-            public int Mode;         // 0 Launch, 1 Brake, 2 Reverse, 3 Pit
+            public int Mode;         // 0 normal, 1 toggle, 2 double latch, 3 multi-pulse, 4 linked multi-pulse, 5 double-shift
             public int Pulse;
             public int Target;
         }
