@@ -840,9 +840,8 @@ namespace FenviFen
             }
             bool enabled = p[0] != 0;
             int total = p[1];
-            // total comes from one byte, and the upper bound here is the FeatAdvButtons constant
-            // (0x80 = 128). Any total above 128 is rejected.
-            if (total < 0 || total > FeatAdvButtons)
+            // total comes from one byte; any total above the report's 128 buttons is rejected.
+            if (total < 0 || total > 128)
             {
                 error = "Adv config total out of range.";
                 return false;
